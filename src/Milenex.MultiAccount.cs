@@ -290,10 +290,10 @@ public sealed class LocalPkiAgentClient : IDisposable
 
 public sealed class MilenexException : Exception
 {
-    public MilenexException(string code, HttpStatusCode? status = null, bool outcomeUnknown = false,
+    public MilenexException(string code, HttpStatusCode? statusCode = null, bool writing = false,
         string? requestId = null, string? traceId = null, int? retryAfter = null) : base(code)
     {
-        Code = code; Status = status; OutcomeUnknown = outcomeUnknown;
+        Code = code; Status = statusCode; OutcomeUnknown = writing;
         RequestId = SafeId(requestId); TraceId = SafeId(traceId); RetryAfter = retryAfter;
     }
 
