@@ -122,7 +122,8 @@ public sealed class MilenexClient : IDisposable {
       throw new MilenexException("UNSUPPORTED_CREDENTIAL_KIND");
     }
     CredentialCodec.ValidateCredentialInput(
-      catalog.OfType<JsonObject>().Single(item => TextValue(item["provider"]) == provider), values);
+      catalog.OfType<JsonObject>().Single(item =>
+        TextValue(item["provider"]) == provider && TextValue(item["credential_kind"]) == kind), values);
     var keys = (await RequestAsync(HttpMethod.Get, "/v1/crypto/public-key", null, cancellation))["keys"] as JsonArray;
     if (keys is null) throw new MilenexException("INVALID_PUBLIC_KEY");
     var candidates = keys.OfType<JsonObject>().Where(key =>

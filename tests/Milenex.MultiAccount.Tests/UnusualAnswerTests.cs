@@ -7,7 +7,8 @@ namespace Milenex.MultiAccount.Tests;
 
 // Answers that the API stand-in never gives, from a few lines of HttpListener.
 public class UnusualAnswerTests {
-  const string Catalog = """{"items":[{"provider":"p","credential_kind":"id_password","input_contract":{"format":"password-text-v1"}}]}""";
+  // p is listed under both kinds; linking by id/password validates against its id_password entry.
+  const string Catalog = """{"items":[{"provider":"p","credential_kind":"certificate","input_contract":{"format":"certificate-files-v1"}},{"provider":"p","credential_kind":"id_password","input_contract":{"format":"password-text-v1"}}]}""";
 
   // Answers each request with answer(path), Retry-After and X-Request-Id, until the call has failed.
   static async Task<MilenexException> Against(Func<string, (int Status, string Body)> answer, Func<MilenexClient, Task> call) {
