@@ -212,8 +212,8 @@ public sealed class LocalPkiAgentClient : IDisposable
         JsonObject payload = await GetAsync("/v1/credentials/npki/discovery/sources", cancellation);
         // Fails the whole list if any single entry is malformed. No partial results are returned.
         if (payload["sources"] is not JsonArray sources || sources.Any(item => item is not JsonObject source
-            || string.IsNullOrEmpty(MilenexClient.TextValueForPackage(source["source_id"]))
-            || MilenexClient.TextValueForPackage(source["kind"]) is not ("standard" or "fixed" or "removable")))
+            || string.IsNullOrEmpty(MilenexClient.TextValue(source["source_id"]))
+            || MilenexClient.TextValue(source["kind"]) is not ("standard" or "fixed" or "removable")))
             throw new MilenexException("PKI_AGENT_INVALID_RESPONSE");
         return sources;
     }
@@ -225,8 +225,8 @@ public sealed class LocalPkiAgentClient : IDisposable
         JsonObject body = new() { ["source_id"] = sourceId.Trim() };
         JsonObject payload = await PostAsync("/v1/credentials/npki/discovery/scan", body, cancellation);
         if (payload["candidates"] is not JsonArray candidates || candidates.Any(item => item is not JsonObject candidate
-            || string.IsNullOrEmpty(MilenexClient.TextValueForPackage(candidate["candidate_id"]))
-            || MilenexClient.TextValueForPackage(candidate["candidate_type"]) is not ("npki_pair" or "pkcs12")))
+            || string.IsNullOrEmpty(MilenexClient.TextValue(candidate["candidate_id"]))
+            || MilenexClient.TextValue(candidate["candidate_type"]) is not ("npki_pair" or "pkcs12")))
             throw new MilenexException("PKI_AGENT_INVALID_RESPONSE");
         return candidates;
     }
@@ -235,7 +235,7 @@ public sealed class LocalPkiAgentClient : IDisposable
     {
         // Takes the first name whose value is not blank. For example, "certDer" is used only when
         // "cert" is missing or blank.
-        string? encoded = names.Select(name => payload[name]).Select(MilenexClient.TextValueForPackage).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
+        string? encoded = names.Select(name => payload[name]).Select(MilenexClient.TextValue).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
         if (encoded is null) throw new MilenexException("PKI_AGENT_INVALID_RESPONSE");
         // Decoded output must be non-empty. Base64 that decodes to zero bytes is treated as an
         // invalid response.
@@ -281,7 +281,7 @@ public sealed class LocalPkiAgentClient : IDisposable
             response = await PostAsync(path, body, cancellation);
         }
         catch (MilenexException error) when (error.Code != "PKI_AGENT_UNAVAILABLE") { return string.Empty; }
-        string? value = MilenexClient.TextValueForPackage(response["randomEnc"]);
+        string? value = MilenexClient.TextValue(response["randomEnc"]);
         // Returns a value only when success is literally the boolean true and randomEnc is
         // present; otherwise it returns an empty string.
         return response["success"] is JsonValue success && success.TryGetValue(out bool flag) && flag && value is not null ? value.Trim() : string.Empty;

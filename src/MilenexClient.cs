@@ -205,9 +205,8 @@ public sealed class MilenexClient : IDisposable {
   /// Numbers, booleans, objects and arrays give null, so a non-string field fails the checks that
   /// use this.
   /// </summary>
-  static string? TextValue(JsonNode? node) =>
+  internal static string? TextValue(JsonNode? node) =>
     node is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
-  internal static string? TextValueForPackage(JsonNode? node) => TextValue(node);
   // Reads only a public error.code or error_code, at top level or under detail, and never ingests a message.
   static string? ServerErrorCode(JsonObject? body) {
     if (body is null) return null;
