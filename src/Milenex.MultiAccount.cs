@@ -59,7 +59,7 @@ public static class CredentialCodec
                 throw new MilenexException("INVALID_CREDENTIAL_INPUT");
             try
             {
-                 JsonNode? parsed = JsonNode.Parse(serialized);
+                JsonNode? parsed = JsonNode.Parse(serialized);
                 if (parsed is null) throw new MilenexException("INVALID_CREDENTIAL_INPUT");
                 // Round-trips the submitted string through the encoder; it passes only if the
                 // caller already sent the exact canonical form, with keys in ordinal order and
@@ -84,12 +84,12 @@ public static class CredentialCodec
                 throw new MilenexException("INVALID_CREDENTIAL_INPUT");
             return text;
         }
-        if ((string?)contract["format"] != "canonical-json-v1" || values is not JsonObject object_
+        if ((string?)contract["format"] != "canonical-json-v1" || values is not JsonObject secret
             || contract["secret_schema"]?["properties"] is not JsonObject properties || properties.Count == 0)
             throw new MilenexException("UNSUPPORTED_CREDENTIAL_CONTRACT");
 
         // Works on a deep clone, so const fills never change the caller's object.
-        var encoded = (JsonObject)object_.DeepClone();
+        var encoded = (JsonObject)secret.DeepClone();
         foreach (KeyValuePair<string, JsonNode?> pair in properties)
         {
             if (pair.Value is not JsonObject property)

@@ -105,8 +105,8 @@ public sealed class MilenexClient : IDisposable {
 
   public async Task<JsonArray> GetProviderCatalogAsync(CancellationToken cancellation = default) {
     var result = (await RequestAsync(HttpMethod.Get, "/v1/credentials/linkable-providers", null, cancellation))["items"] as JsonArray;
-    if (result is null || result.Any(item => item is not JsonObject object_ ||
-        string.IsNullOrEmpty(TextValue(object_["provider"])))) throw new MilenexException("INVALID_RESPONSE");
+    if (result is null || result.Any(item => item is not JsonObject entry ||
+        string.IsNullOrEmpty(TextValue(entry["provider"])))) throw new MilenexException("INVALID_RESPONSE");
     return result;
   }
 
