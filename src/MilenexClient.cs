@@ -286,13 +286,13 @@ public sealed class MilenexClient : IDisposable {
   /// Escaping keeps an id containing '/' or '?' inside a single path segment. Blank ids are
   /// rejected before any request.
   /// </summary>
-  static string PathFor(string? id) => string.IsNullOrWhiteSpace(id)
+  static string LinkPath(string? id) => string.IsNullOrWhiteSpace(id)
     ? throw new MilenexException("INVALID_ACCOUNT_LINK_ID")
     : "/v1/credentials/" + Uri.EscapeDataString(id);
 
   public async Task<JsonObject> ProbeConnectionAsync(
       string id, CancellationToken cancellation = default) {
-    var response = await RequestAsync(HttpMethod.Get, PathFor(id), null, cancellation);
+    var response = await RequestAsync(HttpMethod.Get, LinkPath(id), null, cancellation);
     // The echoed id must equal the one requested, and any status other than ACTIVE fails.
     if (TextValue(response["account_link_id"]) != id ||
         TextValue(response["status"]) != "ACTIVE") {
@@ -304,7 +304,7 @@ public sealed class MilenexClient : IDisposable {
   public Task<JsonObject> UnlinkConnectionAsync(
       string id, string reason = "user_request",
       CancellationToken cancellation = default) =>
-    RequestAsync(HttpMethod.Post, PathFor(id) + "/unlink",
+    RequestAsync(HttpMethod.Post, LinkPath(id) + "/unlink",
       new JsonObject { ["unlink_reason"] = reason }, cancellation);
 
   public async Task<JsonObject> SubmitJobAsync(
@@ -312,7 +312,7 @@ public sealed class MilenexClient : IDisposable {
       JsonObject? parameters = null, JsonObject? encryptedFields = null,
       CancellationToken cancellation = default) {
     // Called only to validate the link id. The path it builds is discarded.
-    PathFor(accountLinkId);
+    LinkPath(accountLinkId);
     // A key must be 1 to 128 printable ASCII characters with no spaces.
     if (idempotencyKey is null || !Regex.IsMatch(idempotencyKey, @"\A[\x21-\x7e]{1,128}\z"))
       throw new MilenexException("INVALID_IDEMPOTENCY_KEY");
