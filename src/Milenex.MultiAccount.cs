@@ -290,10 +290,10 @@ public sealed class LocalPkiAgentClient : IDisposable
 
 public sealed class MilenexException : Exception
 {
-    public MilenexException(string code, HttpStatusCode? statusCode = null, bool writing = false,
+    public MilenexException(string code, HttpStatusCode? statusCode = null, bool outcomeUnknown = false,
         string? requestId = null, string? traceId = null, int? retryAfter = null) : base(code)
     {
-        Code = code; Status = statusCode; OutcomeUnknown = writing;
+        Code = code; Status = statusCode; OutcomeUnknown = outcomeUnknown;
         RequestId = SafeId(requestId); TraceId = SafeId(traceId); RetryAfter = retryAfter;
     }
 

@@ -63,8 +63,8 @@ public sealed class MilenexClient : IDisposable {
     // Timeouts and caller cancellation both surface as TRANSPORT_ERROR, not
     // OperationCanceledException.
     try { response = await http.SendAsync(request, cancellation); }
-    catch (HttpRequestException) { throw new MilenexException("TRANSPORT_ERROR", writing: writing); }
-    catch (OperationCanceledException) { throw new MilenexException("TRANSPORT_ERROR", writing: writing); }
+    catch (HttpRequestException) { throw new MilenexException("TRANSPORT_ERROR", outcomeUnknown: writing); }
+    catch (OperationCanceledException) { throw new MilenexException("TRANSPORT_ERROR", outcomeUnknown: writing); }
     using (response) {
       var status = response.StatusCode;
       // Each path has its own success status, so 201 or 202 on any other path is an error.
@@ -74,11 +74,11 @@ public sealed class MilenexClient : IDisposable {
           (path is "/v1/credentials/link-operations" or "/v1/jobs" && status == HttpStatusCode.Accepted)) {
         try {
           var parsed = await response.Content.ReadFromJsonAsync<JsonObject>(cancellation);
-          if (parsed is null) throw new MilenexException("INVALID_RESPONSE", writing: writing);
+          if (parsed is null) throw new MilenexException("INVALID_RESPONSE", outcomeUnknown: writing);
           return parsed;
-        } catch (JsonException) { throw new MilenexException("INVALID_RESPONSE", writing: writing); }
-        catch (OperationCanceledException) { throw new MilenexException("TRANSPORT_ERROR", statusCode: response.StatusCode, writing: writing); }
-        catch (HttpRequestException) { throw new MilenexException("TRANSPORT_ERROR", statusCode: response.StatusCode, writing: writing); }
+        } catch (JsonException) { throw new MilenexException("INVALID_RESPONSE", outcomeUnknown: writing); }
+        catch (OperationCanceledException) { throw new MilenexException("TRANSPORT_ERROR", statusCode: response.StatusCode, outcomeUnknown: writing); }
+        catch (HttpRequestException) { throw new MilenexException("TRANSPORT_ERROR", statusCode: response.StatusCode, outcomeUnknown: writing); }
       }
       // Only a code listed in the embedded contract is passed on. Unknown codes, unreadable bodies
       // and non-JSON bodies all end as HTTP_ERROR.
@@ -88,9 +88,9 @@ public sealed class MilenexClient : IDisposable {
           .ReadFromJsonAsync<JsonObject>(cancellation));
         if (code is not null && ServerCodes.Contains(code)) safeError = code;
       } catch (JsonException) { } catch (OperationCanceledException) {
-        throw new MilenexException("TRANSPORT_ERROR", statusCode: response.StatusCode, writing: writing);
+        throw new MilenexException("TRANSPORT_ERROR", statusCode: response.StatusCode, outcomeUnknown: writing);
       } catch (HttpRequestException) {
-        throw new MilenexException("TRANSPORT_ERROR", statusCode: response.StatusCode, writing: writing);
+        throw new MilenexException("TRANSPORT_ERROR", statusCode: response.StatusCode, outcomeUnknown: writing);
       }
       var retryAfter = Header("Retry-After");
       throw new MilenexException(safeError ?? "HTTP_ERROR",
@@ -231,7 +231,7 @@ public sealed class MilenexClient : IDisposable {
       fields, cancellation, operationId);
     if (string.IsNullOrEmpty(TextValue(response["account_link_id"])) ||
         TextValue(response["provider"]) != provider) {
-      throw new MilenexException("INVALID_RESPONSE", writing: true);
+      throw new MilenexException("INVALID_RESPONSE", outcomeUnknown: true);
     }
     return response;
   }
@@ -327,7 +327,7 @@ public sealed class MilenexClient : IDisposable {
     if (string.IsNullOrEmpty(TextValue(response["job_id"])) ||
         TextValue(response["provider"]) != provider ||
         TextValue(response["action"]) != action || !KnownJobState(response["status"])) {
-      throw new MilenexException("INVALID_RESPONSE", writing: true);
+      throw new MilenexException("INVALID_RESPONSE", outcomeUnknown: true);
     }
     return response;
   }
