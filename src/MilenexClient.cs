@@ -116,14 +116,13 @@ public sealed class MilenexClient : IDisposable {
     var catalog = await GetProviderCatalogAsync(cancellation);
     // Exactly one catalog entry must match the provider and kind, so duplicates are rejected as
     // well as absences.
-    if (catalog.OfType<JsonObject>().Count(candidate =>
+    var entries = catalog.OfType<JsonObject>().Where(candidate =>
         TextValue(candidate["provider"]) == provider &&
-        TextValue(candidate["credential_kind"]) == kind) != 1) {
+        TextValue(candidate["credential_kind"]) == kind).ToArray();
+    if (entries.Length != 1) {
       throw new MilenexException("UNSUPPORTED_CREDENTIAL_KIND");
     }
-    CredentialCodec.ValidateCredentialInput(
-      catalog.OfType<JsonObject>().Single(item =>
-        TextValue(item["provider"]) == provider && TextValue(item["credential_kind"]) == kind), values);
+    CredentialCodec.ValidateCredentialInput(entries[0], values);
     var keys = (await RequestAsync(HttpMethod.Get, "/v1/crypto/public-key", null, cancellation))["keys"] as JsonArray;
     if (keys is null) throw new MilenexException("INVALID_PUBLIC_KEY");
     var candidates = keys.OfType<JsonObject>().Where(key =>
